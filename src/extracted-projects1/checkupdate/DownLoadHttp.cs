@@ -171,7 +171,7 @@ namespace DownLoadHttp
             if (fileLength <= 0)
                 return;
 
-            backFileName = fileName.Substring(0, fileName.LastIndexOf(@"\"));
+            backFileName = Path.GetDirectoryName(fileName);
             if (!Directory.Exists(backFileName))
                 Directory.CreateDirectory(backFileName);
 

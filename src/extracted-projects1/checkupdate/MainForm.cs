@@ -218,7 +218,7 @@ namespace autoupdater
             ulist.filename = this.upfilename;
             ulist.version = 1;
             ulist.fsize = 1228800;
-            ulist.path = @"\";
+            ulist.path = @"/";
 
             UpdateFileList.Add(ulist);
 
@@ -250,7 +250,7 @@ namespace autoupdater
                     ret = 0; //重试次数
                     while (ret < 5)
                     {
-                        httpdown.httpDownFile(url, Environment.CurrentDirectory + @"/pack" + li.path + @"\" + li.filename);
+                        httpdown.httpDownFile(url, Environment.CurrentDirectory + @"/pack" + li.path + @"/" + li.filename);
                         if (httpdown.downOK)  //若下载成功
                         {
                             downnum++;
@@ -289,17 +289,17 @@ namespace autoupdater
                     for (int i = 0; i < UpdateFileList.Count; i++)
                     {
                         li = UpdateFileList[i];
-                        li.path = li.path.Replace('/', '\\');
+                        li.path = li.path.Replace('\\', '/');
 
-                        string infile = Environment.CurrentDirectory + @"/pack" + li.path + @"\" + li.filename;
-                        string outpath = Environment.CurrentDirectory + @"\" + li.path;
+                        string infile = Environment.CurrentDirectory + @"/pack" + li.path + @"/" + li.filename;
+                        string outpath = Environment.CurrentDirectory + @"/" + li.path;
                         if (!Directory.Exists(outpath))
                         {
                             Directory.CreateDirectory(outpath);
                         }
 
                         //目标文件
-                        outpath += @"\" + li.filename;
+                        outpath += @"/" + li.filename;
 
                         try
                         {

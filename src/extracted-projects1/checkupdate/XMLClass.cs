@@ -94,7 +94,7 @@ namespace xmlclass
                 return false;
             }
 
-            if (rootXmlNode.SelectSingleNode(name) != null & isCoverNode)
+            if (rootXmlNode.SelectSingleNode(name) == null || isCoverNode)
             {
                 System.Xml.XmlElement element = xmlDoc.CreateElement(name);
                 rootXmlNode.AppendChild(element);
