@@ -178,8 +178,11 @@ namespace checkupdate.Tests
             Assert.True(xml.CreateNodeValue("log", false));
             Assert.False(xml.CreateNodeValue("log", false));
             Assert.True(xml.CreateNodeValue("log", true));
+            Assert.True(xml.CreateNodeValue("file", "name", "a.dll", false, false));
+            Assert.False(xml.CreateNodeValue("file", "name", "a.dll", false, false));
+            Assert.True(xml.CreateNodeValue("file", "name", "a.dll", true, false));
 
-            Assert.Equal(new[] { "log", "log" }, new XMLoperationClass(file).GetXmlNodeNames("."));
+            Assert.Equal(new[] { "log", "log", "file", "file" }, new XMLoperationClass(file).GetXmlNodeNames("."));
         }
 
         [Fact]

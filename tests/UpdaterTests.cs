@@ -132,6 +132,20 @@ namespace checkupdate.Tests
         }
 
         [Fact]
+        public void Yes_MainProgramBusy_LogsFailedCopy()
+        {
+            File.WriteAllText(Path.Combine(serveDir, "update", "1.0.0"), "url");
+            File.Copy("/bin/sleep", AppFile("1.0.0"));
+            Process running = Process.Start(AppFile("1.0.0"), "60");
+            StartServer();
+
+            RunUpdater(true);
+
+            running.Kill();
+            Assert.Contains("1.0.0更新失败: ", new XMLoperationClass(AppFile("version.xml")).GetAttributeValue("log", "text"));
+        }
+
+        [Fact]
         public void ServerDown_EndsAfterTries_LogsFailedStart()
         {
             RunUpdater(true);

@@ -307,9 +307,9 @@ namespace autoupdater
 
                             File.Copy(infile, outpath, true);
                         }
-                        catch(IOException)
+                        catch(IOException ex)
                         {
-
+                            WriteErrorLog(ex.Message);
                         }
                     }
                 }

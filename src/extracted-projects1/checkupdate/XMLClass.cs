@@ -121,7 +121,7 @@ namespace xmlclass
             }
 
             System.Xml.XmlNodeList nodelist = rootXmlNode.SelectNodes(name);
-            if (nodelist != null & isCoverNode)
+            if (nodelist != null & !isCoverNode)
             {
                 foreach (System.Xml.XmlNode node in nodelist)
                 {
