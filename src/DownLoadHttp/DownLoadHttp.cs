@@ -160,9 +160,9 @@ namespace DownLoadHttp
             //已经下载的文件大小
             int prcent = 0;
             long HisIndex = 0;
-            string backFileName = string.Empty;
-            Stream jindu = null;
-            Stream line = null;
+            string dirPath = string.Empty;
+            Stream fileStream = null;
+            Stream responseStream = null;
             downOK = false;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
@@ -171,9 +171,9 @@ namespace DownLoadHttp
             if (fileLength <= 0)
                 return;
 
-            backFileName = Path.GetDirectoryName(fileName);
-            if (!Directory.Exists(backFileName))
-                Directory.CreateDirectory(backFileName);
+            dirPath = Path.GetDirectoryName(fileName);
+            if (!Directory.Exists(dirPath))
+                Directory.CreateDirectory(dirPath);
 
             #region 断点续传核心代码
 
@@ -189,8 +189,8 @@ namespace DownLoadHttp
 
             if (File.Exists(fileName))
             {
-                jindu = File.OpenWrite(fileName);
-                HisIndex = lastLength = jindu.Length;
+                fileStream = File.OpenWrite(fileName);
+                HisIndex = lastLength = fileStream.Length;
                 prcent = (int)(((float)lastLength / (float)fileLength) * 100);
                 if (lastLength == fileLength)
                 {
@@ -198,13 +198,13 @@ namespace DownLoadHttp
                     if (onpr != null)
                         onpr(prcent, "文件已下载！");
                     downOK = true;								//设置标记下载成功
-                    jindu.Close();
-                    jindu.Dispose();
+                    fileStream.Close();
+                    fileStream.Dispose();
                     return;
                 }
                 else
                 {
-                    jindu.Seek(HisIndex, SeekOrigin.Current);//移动流的位置  
+                    fileStream.Seek(HisIndex, SeekOrigin.Current);//移动流的位置  
                 }
 
                 if (onpr != null)
@@ -216,7 +216,7 @@ namespace DownLoadHttp
                 lastLength = 0;
                 try
                 {
-                    jindu = new FileStream(fileName, FileMode.Create);
+                    fileStream = new FileStream(fileName, FileMode.Create);
                     HisIndex = 0;
                     if (onpr != null)
                         onpr(prcent, "准备下载！");
@@ -229,7 +229,7 @@ namespace DownLoadHttp
 
             }
 
-            if (jindu == null)
+            if (fileStream == null)
             {
                 return;
             }
@@ -245,14 +245,14 @@ namespace DownLoadHttp
                     httpReq.AddRange((int)HisIndex);
 
                 //start a request
-                line = httpReq.GetResponse().GetResponseStream();
+                responseStream = httpReq.GetResponse().GetResponseStream();
 
                 int bufferSize = 819200;	//每次下载的字节数
                 byte[] buffer = new byte[bufferSize];
                 int actReadSize = 0;		//实际读取的字节数
 
                 //read the first block
-                actReadSize = line.Read(buffer, 0, buffer.Length);
+                actReadSize = responseStream.Read(buffer, 0, buffer.Length);
 
                 //write the block into the output
 
@@ -266,13 +266,13 @@ namespace DownLoadHttp
                     lastLength += actReadSize; //计算下载大小
                     lastReadSize += actReadSize;
 
-                    jindu.Write(buffer, 0, actReadSize);
-                    jindu.Flush();
+                    fileStream.Write(buffer, 0, actReadSize);
+                    fileStream.Flush();
 
                     try
                     {
                         //read next block 读取下一个块
-                        actReadSize = line.Read(buffer, 0, buffer.Length);
+                        actReadSize = responseStream.Read(buffer, 0, buffer.Length);
                         if (actReadSize == 0)
                         {
                             errCount++;
@@ -314,24 +314,24 @@ namespace DownLoadHttp
                     downOK = true;
                 }
 
-                jindu.Close();
-                jindu.Dispose();
-                line.Close();
-                line.Dispose();
+                fileStream.Close();
+                fileStream.Dispose();
+                responseStream.Close();
+                responseStream.Dispose();
             }
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
 
-                if (jindu != null)
+                if (fileStream != null)
                 {
-                    jindu.Close();
-                    jindu.Dispose();
+                    fileStream.Close();
+                    fileStream.Dispose();
                 }
-                if (line != null)
+                if (responseStream != null)
                 {
-                    line.Close();
-                    line.Dispose();
+                    responseStream.Close();
+                    responseStream.Dispose();
                 }
             }
             #endregion

@@ -97,9 +97,9 @@ namespace autoupdater
         /// <summary>
         /// 关闭其他程序
         /// </summary>
-        /// <param name="ex">进程名包含的文字</param>
+        /// <param name="keyword">进程名包含的文字</param>
         /// <returns>是否关闭了程序</returns>
-        private bool CloseProgram(string ex = "MT45API")
+        private bool CloseProgram(string keyword = "MT45API")
         {
             bool isclose = false;
             ArrayList aplist = new ArrayList();
@@ -114,7 +114,7 @@ namespace autoupdater
                 name = ap.ProcessName;
                 aplist.Add(name);
 
-                if (name == pname && currentpro.Id != ap.Id || name.Contains(ex))
+                if (name == pname && currentpro.Id != ap.Id || name.Contains(keyword))
                 {
                 #region "关闭应用程序"
                     if (!ap.CloseMainWindow())
@@ -131,7 +131,7 @@ namespace autoupdater
         /// <summary>
         /// 进度条
         /// </summary>
-        private void GetProcess(int val, string info)
+        private void SetProgress(int val, string info)
         {
             upgpro.Invoke(new Action(() =>
             {
@@ -158,7 +158,7 @@ namespace autoupdater
             this.upfilename = "1.0.0";
 
             this.httpdown = new HttpDownLoad();
-            this.httpdown.OnProgress = new HttpDownLoad.OnProcess(GetProcess);
+            this.httpdown.OnProgress = new HttpDownLoad.OnProcess(SetProgress);
 
             //清空更新目录
             if(Directory.Exists(Environment.CurrentDirectory + @"/pack"))
