@@ -77,7 +77,7 @@ namespace DownLoadHttp
         /// <param name="lengthValue">文当文件长度</param>
         private string getShowLength(ulong lengthValue)
         {
-            double length = (double)lengthValue;
+            double length = lengthValue;
             if (length < 1000)  //小于1K
             {
                 return length.ToString("#.##")+"B"; 

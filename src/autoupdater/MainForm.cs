@@ -1,12 +1,10 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using DownLoadHttp;
@@ -102,7 +100,6 @@ namespace autoupdater
         private bool CloseProgram(string keyword = "MT45API")
         {
             bool isclose = false;
-            ArrayList aplist = new ArrayList();
             string name = "over";
 
             Process currentpro = Process.GetCurrentProcess();
@@ -112,7 +109,6 @@ namespace autoupdater
             foreach (Process ap in aps)
             {
                 name = ap.ProcessName;
-                aplist.Add(name);
 
                 if (name == pname && currentpro.Id != ap.Id || name.Contains(keyword))
                 {
@@ -175,12 +171,10 @@ namespace autoupdater
         /// <param name="url">目标网址</param>
         public static string Get(string url)
         {
-            StringBuilder sb = new StringBuilder();
-            sb.Append(url);
             //修改SecurityProtocol为Tls1.2
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-            System.Net.HttpWebRequest req = (HttpWebRequest)System.Net.WebRequest.Create(sb.ToString());
+            System.Net.HttpWebRequest req = (HttpWebRequest)System.Net.WebRequest.Create(url);
             System.Net.HttpWebResponse res = (HttpWebResponse)req.GetResponse();
             System.IO.Stream resStream = res.GetResponseStream();
             try
